@@ -4,6 +4,8 @@ using System.Security.Cryptography.X509Certificates;
 using Xamarin.MacDev;
 using Xunit;
 
+using static PortalStub.PortalServer;
+
 namespace Xamarin.MacDev.Tests {
 	/// <summary>
 	/// One test for each job, through the stand-in.

@@ -4,6 +4,8 @@ using System.Linq;
 using Xamarin.MacDev;
 using Xunit;
 
+using static PortalStub.PortalServer;
+
 namespace Xamarin.MacDev.Tests {
 	/// <summary>
 	/// The rules and error paths that the jobs rest on, through the stand-in.

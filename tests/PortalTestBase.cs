@@ -73,11 +73,6 @@ namespace Xamarin.MacDev.Tests {
 			return PortalServer.Records (Portal.FindTeam (teamId), kind).OfType<PDictionary> ().ToList ();
 		}
 
-		protected static string Text (PDictionary dict, string key)
-		{
-			return dict.TryGetValue (key, out PString value) ? value.Value : null;
-		}
-
 		/// <summary>
 		/// The stand-in's log lines for one action.
 		/// </summary>

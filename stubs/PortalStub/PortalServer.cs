@@ -97,7 +97,10 @@ namespace PortalStub {
 			return Records (team, kind).OfType<PDictionary> ().FirstOrDefault (record => Text (record, idKey) == id);
 		}
 
-		static string Text (PDictionary dict, string key)
+		/// <summary>
+		/// The string under key, or null.
+		/// </summary>
+		public static string Text (PDictionary dict, string key)
 		{
 			return dict.TryGetValue (key, out PString value) ? value.Value : null;
 		}
