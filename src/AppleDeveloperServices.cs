@@ -1573,8 +1573,8 @@ namespace Xamarin.MacDev {
 				switch (code) {
 				case 0:
 					// success
-					if (!response.TryGetValue ("omcId", out dictionary) || !AppleAppGroup.TryParse (dictionary, team, out AppleAppGroup group))
-						throw new Exception ("Failed to add the merchant to your Apple developer account.");
+					if (!response.TryGetValue ("applicationGroup", out dictionary) || !AppleAppGroup.TryParse (dictionary, team, out AppleAppGroup group))
+						throw new Exception ("Failed to add the application group to your Apple developer account.");
 
 					return group;
 				case 8500:

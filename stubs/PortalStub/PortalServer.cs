@@ -262,7 +262,7 @@ namespace PortalStub {
 			case "addDevice":
 				return Add (team, request, "devices", "deviceId", "device", "devicePlatform", platform, "name", "deviceNumber");
 			case "addApplicationGroup":
-				return Add (team, request, "applicationGroupList", "applicationGroup", "omcId", "platform", platform, "name", "identifier");
+				return Add (team, request, "applicationGroupList", "applicationGroup", "applicationGroup", "platform", platform, "name", "identifier");
 			case "addOMC":
 				return Add (team, request, "identifierList", "omcId", "omcId", "platform", platform, "name", "identifier");
 			case "addAppId":
