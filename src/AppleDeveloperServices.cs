@@ -155,12 +155,10 @@ namespace Xamarin.MacDev {
 		static void CopyTo (Stream from, Stream to, CancellationToken cancellationToken)
 		{
 			byte[] buf = new byte[4096];
-			long written = 0;
 			int n;
 
 			while ((n = from.Read (buf, 0, buf.Length)) > 0) {
 				cancellationToken.ThrowIfCancellationRequested ();
-				written += n;
 				to.Write (buf, 0, n);
 			}
 		}
